@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using Microsoft.Web.WebView2.WinForms;
+
+namespace TorbeNo;
+
+/// <summary>
+/// One participant row of a scan.
+/// </summary>
+public sealed record BrileliaScanRow(string Id, string Name, string Answer, bool Dropped);
+
+/// <summary>
+/// Data needed to save the answers of a scan.
+/// </summary>
+public sealed record BrileliaScanSaveRequest(string Mon, string Correct, Dictionary<string, string> Answers, string RecordId);
+
+/// <summary>
+/// Full snapshot of a scan with all of its rows.
+/// </summary>
+public sealed record BrileliaScanSnapshot(string Mon, List<BrileliaScanRow> Rows, bool FirstScan);
