@@ -656,7 +656,7 @@ public sealed class BrileliaPanel : Form
         // string. For example, "bank" becomes the literal "bank" in the script.
         var script = File.ReadAllText(bridgePath)
             .Replace("__BRILELIA_ACTION__",
-                JsonSerializer.Serialize(action), StringComparison.Ordinal);
+                JsonSerializer.Serialize(action));
         var result = await _browser.CoreWebView2.ExecuteScriptAsync(script);
         // The bridge must return an object with a boolean "ok". A missing or non-boolean value
         // makes Parse or GetBoolean throw to the caller.
@@ -832,7 +832,7 @@ public sealed class BrileliaPanel : Form
         if (File.Exists(loginPath))
         {
             var script = File.ReadAllText(loginPath)
-                .Replace("__BRILELIA_ACTION__", "\"login\"", StringComparison.Ordinal);
+                .Replace("__BRILELIA_ACTION__", "\"login\"");
             await _browser.CoreWebView2.ExecuteScriptAsync(script);
         }
     }
