@@ -26,7 +26,6 @@ public sealed class BrileliaToolbar : Form
     private readonly WinFormsLabel _remoteStatus;
     private readonly WinFormsLabel _scanStatus;
     private readonly WinFormsLabel _status;
-    private readonly Button _remoteButton;
     private readonly System.Windows.Forms.Timer _remoteTimer = new() { Interval = 1500 };
     private BrileliaCalculatorForm? _calculator;
     private BrileliaClassRosterForm? _roster;
@@ -60,7 +59,7 @@ public sealed class BrileliaToolbar : Form
         {
             AddButton(bar, text, () => OpenAsync(action));
         }
-        _remoteButton = AddButton(bar, "Điện thoại", () => SetRemoteAsync(!_panel.IsPowerPointRemoteEnabled));
+        AddButton(bar, "Điện thoại", () => SetRemoteAsync(!_panel.IsPowerPointRemoteEnabled));
         AddButton(bar, "DS lớp", ShowClassRosterAsync);
         AddButton(bar, "Máy tính", ShowCalculatorAsync);
         AddButton(bar, "Thoát", () =>
@@ -210,7 +209,6 @@ public sealed class BrileliaToolbar : Form
     {
         await _panel.SetPowerPointRemoteActiveAsync(active);
         _remoteTimer.Enabled = active;
-        _remoteButton.Text = active ? "Điện thoại: bật" : "Điện thoại";
         if (active)
         {
             await PushPhoneUiAsync();
