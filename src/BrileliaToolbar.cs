@@ -116,6 +116,17 @@ public sealed class BrileliaToolbar : Form
         });
     }
 
+    protected override void Dispose(bool disposing)
+    {
+        // The panel is no child of the toolbar, and its browser ends with it.
+        if (disposing)
+        {
+            _remoteTimer.Dispose();
+            _panel.Dispose();
+        }
+        base.Dispose(disposing);
+    }
+
     private Button AddButton(FlowLayoutPanel bar, string text, Func<Task> action)
     {
         var button = new Button

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Net.WebSockets;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -90,6 +91,8 @@ public class CoreWebView2Environment
 {
     private static readonly List<Process> Browsers = [];
     private static readonly JsonSerializerOptions CommandOptions = new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
+    // Script results keep their text as JSON.stringify writes it, not as DevTools escapes it.
+    internal static readonly JsonSerializerOptions ResultOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     private readonly Process _process;
     private readonly ClientWebSocket _socket = new();
@@ -384,7 +387,7 @@ public class CoreWebView2
         {
             return "null";
         }
-        return value.GetRawText();
+        return JsonSerializer.Serialize(value, CoreWebView2Environment.ResultOptions);
     }
 
     public async Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
