@@ -90,11 +90,14 @@ public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
 public class CoreWebView2Environment
 {
     private static readonly List<Process> Browsers = [];
+    // As with WebView2, environments of one user-data folder share its browser.
+    private static readonly Dictionary<string, Task<CoreWebView2Environment>> Folders = [];
     private static readonly JsonSerializerOptions CommandOptions = new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
     // Script results keep their text as JSON.stringify writes it, not as DevTools escapes it.
     internal static readonly JsonSerializerOptions ResultOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     private readonly Process _process;
+    private readonly string _folder;
     private readonly ClientWebSocket _socket = new();
     private readonly SemaphoreSlim _sendGate = new(1, 1);
     private readonly Dictionary<int, TaskCompletionSource<JsonElement>> _pending = [];
@@ -116,15 +119,26 @@ public class CoreWebView2Environment
         };
     }
 
-    private CoreWebView2Environment(Process process)
+    private CoreWebView2Environment(Process process, string folder)
     {
         _process = process;
+        _folder = folder;
         _context = SynchronizationContext.Current;
     }
 
-    public static async Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
+    public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
     {
         var folder = Path.GetFullPath(userDataFolder ?? Path.Combine(Path.GetTempPath(), "WebView2StandIn"));
+        if (!Folders.TryGetValue(folder, out var environment) || environment.IsFaulted ||
+            (environment.IsCompleted && environment.Result._process.HasExited))
+        {
+            environment = Folders[folder] = LaunchAsync(folder);
+        }
+        return environment;
+    }
+
+    private static async Task<CoreWebView2Environment> LaunchAsync(string folder)
+    {
         Directory.CreateDirectory(folder);
         var portFile = Path.Combine(folder, "DevToolsActivePort");
         File.Delete(portFile);
@@ -149,7 +163,7 @@ public class CoreWebView2Environment
         {
             Browsers.Add(process);
         }
-        var environment = new CoreWebView2Environment(process);
+        var environment = new CoreWebView2Environment(process, folder);
         try
         {
             string[] lines = [];
@@ -298,6 +312,7 @@ public class CoreWebView2Environment
 
     internal void Close()
     {
+        Folders.Remove(_folder);
         lock (Browsers)
         {
             Browsers.Remove(_process);

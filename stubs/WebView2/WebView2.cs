@@ -40,8 +40,14 @@ public class WebView2 : Control
 
     public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
 
-    public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null) =>
-        _creation ??= CreateCoreAsync(environment);
+    public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
+    {
+        if (_creation is null || _creation.IsFaulted)
+        {
+            _creation = CreateCoreAsync(environment);
+        }
+        return _creation;
+    }
 
     private async Task CreateCoreAsync(CoreWebView2Environment? environment)
     {

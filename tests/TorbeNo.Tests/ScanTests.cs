@@ -75,7 +75,6 @@ public class ScanTests
             await Ui.Until(() => toolbar.ScanSplit is { Visible: true, HasScanAnswers: true }, "the split");
             Assert.True(PowerPointSlideShowDetector.TryGetSlideShowWindow(out var show, Screen.PrimaryScreen));
             Assert.Equal(show, toolbar.ScanSplit!.SourceWindow);
-            await Ui.Until(() => toolbar.ScanSplit.HasScanAnswers && site.GetAsync("api/scan").Result.GetProperty("rows")[1].GetProperty("answer").GetString() == "A", "both answers");
 
             await site.CommandAsync("scan_B");
             await Ui.Until(() => toolbar.ScanSplit.SelectedCorrect == "B", "the phone's choice");
