@@ -127,7 +127,7 @@ public sealed class BrileliaToolbar : Form
         base.Dispose(disposing);
     }
 
-    private Button AddButton(FlowLayoutPanel bar, string text, Func<Task> action)
+    private void AddButton(FlowLayoutPanel bar, string text, Func<Task> action)
     {
         var button = new Button
         {
@@ -143,7 +143,6 @@ public sealed class BrileliaToolbar : Form
         button.FlatAppearance.BorderSize = 0;
         bar.Controls.Add(button);
         button.Click += (_, _) => Run(action);
-        return button;
     }
 
     private static WinFormsLabel AddLabel(FlowLayoutPanel bar, string text)
