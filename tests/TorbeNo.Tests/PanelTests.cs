@@ -8,6 +8,20 @@ public class PanelTests
     private static Control Footer(BrileliaPanel panel) => Ui.All<Button>(panel).Single(x => x.Text == "← Trở lại slide").Parent;
 
     [Fact]
+    public void AFailedStartShowsInTheToolbarsStatus()
+    {
+        // Nothing listens on the discard port.
+        Environment.SetEnvironmentVariable("WEBVIEW2_STANDIN_HOSTS", "brilelia.vn=http://127.0.0.1:9");
+        Ui.Run(async () =>
+        {
+            using var toolbar = new BrileliaToolbar();
+            toolbar.Show();
+            await Ui.Until(() => toolbar.StatusText.StartsWith("Lỗi"), "the failure");
+            Assert.Equal("Lỗi: Không truy cập được brilelia.vn. Kiểm tra mạng Internet.", toolbar.StatusText);
+        });
+    }
+
+    [Fact]
     public void ClassInfoArrivesAndOnlyAKnownClassCanBeSelected()
     {
         using var site = new Site(selected: null);
