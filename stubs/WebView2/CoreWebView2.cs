@@ -385,7 +385,7 @@ public class CoreWebView2
         });
         await core.SendAsync("Fetch.enable", new { patterns = new[] { new { urlPattern = "*" } } });
         await core.SendAsync("Emulation.setFocusEmulationEnabled", new { enabled = true });
-        await core.ResizeAsync(size);
+        core.Resize(size);
         await core.SendAsync("Page.startScreencast", new { format = "jpeg", quality = 80 });
         return core;
     }
@@ -413,7 +413,7 @@ public class CoreWebView2
 
     public void Navigate(string uri)
     {
-        _ = SendQuietlyAsync("Page.navigate", new { url = uri });
+        SendInBackground("Page.navigate", new { url = uri });
     }
 
     public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind)
@@ -421,7 +421,7 @@ public class CoreWebView2
         _virtualHosts[hostName] = Path.GetFullPath(folderPath);
     }
 
-    internal Task ResizeAsync(Size size) => SendAsync("Emulation.setDeviceMetricsOverride", new
+    internal void Resize(Size size) => SendInBackground("Emulation.setDeviceMetricsOverride", new
     {
         width = Math.Max(1, size.Width),
         height = Math.Max(1, size.Height),
@@ -429,7 +429,10 @@ public class CoreWebView2
         mobile = false,
     });
 
-    internal void Input(string method, object parameters) => _ = SendQuietlyAsync(method, parameters);
+    /// <summary>
+    /// Sends without waiting for the reply; a closed browser is no failure here.
+    /// </summary>
+    internal void SendInBackground(string method, object parameters) => _ = SendQuietlyAsync(method, parameters);
 
     internal void Close()
     {
@@ -481,7 +484,7 @@ public class CoreWebView2
                 NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs(parameters.GetProperty("url").GetString()!));
                 break;
             case "Page.screencastFrame":
-                Input("Page.screencastFrameAck", new { sessionId = parameters.GetProperty("sessionId").GetInt32() });
+                SendInBackground("Page.screencastFrameAck", new { sessionId = parameters.GetProperty("sessionId").GetInt32() });
                 FrameReceived?.Invoke(Convert.FromBase64String(parameters.GetProperty("data").GetString()!));
                 break;
         }

@@ -92,7 +92,7 @@ public class WebView2 : Control
         base.OnResize(e);
         if (CoreWebView2 is not null && ClientSize.Width > 0 && ClientSize.Height > 0)
         {
-            _ = CoreWebView2.ResizeAsync(ClientSize).ContinueWith(task => task.Exception, TaskScheduler.Default);
+            CoreWebView2.Resize(ClientSize);
         }
     }
 
@@ -126,13 +126,13 @@ public class WebView2 : Control
     protected override void OnMouseWheel(MouseEventArgs e)
     {
         base.OnMouseWheel(e);
-        CoreWebView2?.Input("Input.dispatchMouseEvent", new { type = "mouseWheel", x = e.X, y = e.Y, deltaX = 0, deltaY = -e.Delta });
+        CoreWebView2?.SendInBackground("Input.dispatchMouseEvent", new { type = "mouseWheel", x = e.X, y = e.Y, deltaX = 0, deltaY = -e.Delta });
     }
 
     private void SendMouse(string type, Point point, string? button = null)
     {
         // The page is laid out at the control's size, so control and page points are the same.
-        CoreWebView2?.Input("Input.dispatchMouseEvent", new
+        CoreWebView2?.SendInBackground("Input.dispatchMouseEvent", new
         {
             type,
             x = point.X,
@@ -153,8 +153,8 @@ public class WebView2 : Control
         {
             return;
         }
-        CoreWebView2.Input("Input.dispatchKeyEvent", new { type = key.Text.Length > 0 ? "keyDown" : "rawKeyDown", key = key.Key, code = key.Key, windowsVirtualKeyCode = key.Code, text = key.Text });
-        CoreWebView2.Input("Input.dispatchKeyEvent", new { type = "keyUp", key = key.Key, code = key.Key, windowsVirtualKeyCode = key.Code });
+        CoreWebView2.SendInBackground("Input.dispatchKeyEvent", new { type = key.Text.Length > 0 ? "keyDown" : "rawKeyDown", key = key.Key, code = key.Key, windowsVirtualKeyCode = key.Code, text = key.Text });
+        CoreWebView2.SendInBackground("Input.dispatchKeyEvent", new { type = "keyUp", key = key.Key, code = key.Key, windowsVirtualKeyCode = key.Code });
         e.Handled = true;
     }
 
@@ -163,7 +163,7 @@ public class WebView2 : Control
         base.OnKeyPress(e);
         if (!char.IsControl(e.KeyChar))
         {
-            CoreWebView2?.Input("Input.insertText", new { text = e.KeyChar.ToString() });
+            CoreWebView2?.SendInBackground("Input.insertText", new { text = e.KeyChar.ToString() });
             e.Handled = true;
         }
     }
