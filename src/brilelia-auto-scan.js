@@ -50,9 +50,8 @@
       api('/api/scan').then(scan => post({ event: 'class_roster_full', mon: scan.mon, rows: scan.rows.map(r => ({ ...r, answer: '' })) }), () => {});
     },
     startSave(id, request) {
-      api('/api/scan/save', request).then(
-        reply => window.chrome?.webview?.postMessage({ type: 'brilelia_ppt_save_result', id, ok: !!reply.ok, message: reply.message }),
-        error => window.chrome?.webview?.postMessage({ type: 'brilelia_ppt_save_result', id, ok: false, message: 'Lỗi kết nối: ' + error.message }));
+      const saved = (ok, message) => window.chrome?.webview?.postMessage({ type: 'brilelia_ppt_save_result', id, ok, message });
+      api('/api/scan/save', request).then(reply => saved(!!reply.ok, reply.message), error => saved(false, 'Lỗi kết nối: ' + error.message));
       return true;
     },
     resetRound() {

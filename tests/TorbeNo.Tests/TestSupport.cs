@@ -66,18 +66,8 @@ internal static class Ui
         }
     }
 
-    public static async Task Until(Func<bool> condition, string what, int seconds = 20)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-            {
-                throw new TimeoutException("Waited in vain for " + what);
-            }
-            await Task.Delay(50);
-        }
-    }
+    public static Task Until(Func<bool> condition, string what, int seconds = 20) =>
+        Until(() => Task.FromResult(condition()), x => x, what, seconds);
 
     public static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> condition, string what, int seconds = 20)
     {
