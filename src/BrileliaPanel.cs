@@ -133,7 +133,7 @@ public sealed class BrileliaPanel : Form
                 const b = document.getElementById('brileliaDuckRaceStartBtn');
                 if (api && typeof api.isRunning === 'function' && api.isRunning()) return 'running';
                 const text = String(b?.textContent || '').normalize('NFD')
-                    .replace(/[\u0300-\u036f]/g,'').toLowerCase();
+                    .replace(/[\u0300-\u036f]/g,'').toLowerCase().replace(/đ/g,'d');
                 if (text.includes('dang dua')) return 'running';
                 if (text.includes('dua lai')) return 'result';
                 return 'ready';

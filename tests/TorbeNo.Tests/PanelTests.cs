@@ -63,7 +63,7 @@ public class PanelTests
     }
 
     [Fact]
-    public void ThePagesCloseButtonReturnsToTheSlides()
+    public void TheDuckRaceReachesItsResultAndThePagesCloseButtonReturnsToTheSlides()
     {
         using var site = new Site();
         Ui.Run(async () =>
@@ -73,6 +73,8 @@ public class PanelTests
             panel.ToolViewChanged += () => changes++;
             await panel.OpenActionAsync("duck", Screen.PrimaryScreen);
             Assert.True(panel.Visible);
+            Assert.True(await panel.RunPhoneGameCommandAsync("duck_start"));
+            await Ui.Until(panel.ReadGameStageAsync, x => x == "result", "the duck race's result");
             Assert.True(await panel.RunPhoneGameCommandAsync("duck_close"));
             await Ui.Until(() => !panel.Visible, "the panel to return to the slides");
             Assert.Equal("", panel.ActiveTool);
