@@ -103,6 +103,8 @@ public sealed class BrileliaCalculatorForm : Form
         if (IsDisposed || Disposing || _reported) return;
         if (!e.IsSuccess)
         {
+            // A link that NavigationStarting cancelled leaves the loaded calculator in place.
+            if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
             ReportFailure("WebView2 không tải được giao diện máy tính: " + e.WebErrorStatus);
             return;
         }

@@ -175,7 +175,12 @@ public sealed class BrileliaClassRosterForm : Form
             // disposed to release their handles and fonts.
             var oldControls = _table.Controls.Cast<Control>().ToArray();
             _table.Controls.Clear();
-            foreach (var oldControl in oldControls) oldControl.Dispose();
+            foreach (var oldControl in oldControls)
+            {
+                var oldFont = oldControl.Font;
+                oldControl.Dispose();
+                oldFont.Dispose();
+            }
             _rowLabels.Clear();
             _table.ColumnStyles.Clear();
             _table.RowStyles.Clear();

@@ -41,9 +41,9 @@ public sealed class BrileliaPanel : Form
     private TaskCompletionSource<bool>? _navigationWaiter;
     private bool _remoteEnabled;
     /// <summary>
-    /// The last UI state pushed to the phone remote. It is cleared on every navigation, because the
-    /// newly loaded page has lost that state and the next SetPhoneUiAsync call must resend it even
-    /// if nothing changed.
+    /// The last UI state pushed to the phone remote. It is cleared on every navigation after
+    /// initialization, because the newly loaded page has lost that state and the next
+    /// SetPhoneUiAsync call must resend it even if nothing changed.
     /// </summary>
     private string _remoteUiJson = "";
     /// <summary>
@@ -164,8 +164,8 @@ public sealed class BrileliaPanel : Form
             "duck_close" => "brileliaDuckRaceCloseBtn",
             _ => "" };
         // Only accepts a command whose prefix matches the open game. For example, "duck_start"
-        // while the wheel is active returns false.
-        if (id.Length == 0 || !command.StartsWith(ActiveTool == "wheel" ? "wheel_" : "duck_", StringComparison.Ordinal))
+        // while the wheel, another tool or none is active returns false.
+        if (id.Length == 0 || !command.StartsWith(ActiveTool + "_", StringComparison.Ordinal))
         {
             return false;
         }
@@ -463,7 +463,9 @@ public sealed class BrileliaPanel : Form
         // back on because the new document starts without it.
         _browser.NavigationCompleted += (_, e) =>
         {
-            _remoteUiJson = "";
+            // Kept through the first home page, which never had the state, so that
+            // SetPowerPointRemoteActiveAsync can replay it.
+            if (_initialized) _remoteUiJson = "";
             _navigationWaiter?.TrySetResult(e.IsSuccess);
             if (e.IsSuccess && ActiveTool == "bank" && _browser.CoreWebView2 is not null)
             {
@@ -755,66 +757,71 @@ public sealed class BrileliaPanel : Form
             return;
         }
 
-        // Uses a persistent per-user profile folder, so the site sign-in survives restarts.
-        var data = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "BRILELIA",
-            "PowerPoint4Tools",
-            "WebView2Profile");
-        Directory.CreateDirectory(data);
-        var environment = await CoreWebView2Environment.CreateAsync(null, data);
-        // The control and its handle must exist before EnsureCoreWebView2Async, because the panel
-        // may never have been shown yet.
-        CreateControl();
-        _ = _browser.Handle;
-        await _browser.EnsureCoreWebView2Async(environment);
-        var remotePath = Path.Combine(
-            AppContext.BaseDirectory, "brilelia-account-remote.js");
-        if (!File.Exists(remotePath))
+        // A retry after a failed home page keeps this CoreWebView2, which takes no second
+        // environment, and its scripts and handlers.
+        if (_browser.CoreWebView2 is null)
         {
-            throw new FileNotFoundException(
-                "Thiếu brilelia-account-remote.js", remotePath);
-        }
-        // Registered before the first navigation, so both scripts run in every document, including
-        // the home page loaded below.
-        await _browser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
-            File.ReadAllText(remotePath));
-        var scanRemotePath = Path.Combine(AppContext.BaseDirectory, "brilelia-auto-scan.js");
-        if (!File.Exists(scanRemotePath))
-        {
-            throw new FileNotFoundException(
-                "Thiếu brilelia-auto-scan.js", scanRemotePath);
-        }
-        await _browser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
-            File.ReadAllText(scanRemotePath));
-        _browser.CoreWebView2.Settings.IsStatusBarEnabled = false;
-        _browser.CoreWebView2.Settings.AreDevToolsEnabled = false;
-        _browser.CoreWebView2.WebMessageReceived += OnBrowserMessage;
-        // Pop-ups never open inside the panel. Web links go to the default browser, and any other
-        // scheme is dropped.
-        _browser.CoreWebView2.NewWindowRequested += (_, e) =>
-        {
-            e.Handled = true;
-            if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri) &&
-                (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp))
+            // Uses a persistent per-user profile folder, so the site sign-in survives restarts.
+            var data = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "BRILELIA",
+                "PowerPoint4Tools",
+                "WebView2Profile");
+            Directory.CreateDirectory(data);
+            var environment = await CoreWebView2Environment.CreateAsync(null, data);
+            // The control and its handle must exist before EnsureCoreWebView2Async, because the panel
+            // may never have been shown yet.
+            CreateControl();
+            _ = _browser.Handle;
+            await _browser.EnsureCoreWebView2Async(environment);
+            var remotePath = Path.Combine(
+                AppContext.BaseDirectory, "brilelia-account-remote.js");
+            if (!File.Exists(remotePath))
             {
-                Process.Start(new ProcessStartInfo(uri.ToString()) { UseShellExecute = true });
+                throw new FileNotFoundException(
+                    "Thiếu brilelia-account-remote.js", remotePath);
             }
-        };
-        // Keeps the panel on brilelia.vn over HTTPS. Any other address is cancelled and, if it is
-        // http or https, opened in the default browser.
-        _browser.CoreWebView2.NavigationStarting += (_, e) =>
-        {
-            if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri) || !IsBrileliaSite(uri))
+            // Registered before the first navigation, so both scripts run in every document, including
+            // the home page loaded below.
+            await _browser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
+                File.ReadAllText(remotePath));
+            var scanRemotePath = Path.Combine(AppContext.BaseDirectory, "brilelia-auto-scan.js");
+            if (!File.Exists(scanRemotePath))
             {
-                e.Cancel = true;
-                if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var outside) &&
-                    (outside.Scheme == Uri.UriSchemeHttps || outside.Scheme == Uri.UriSchemeHttp))
+                throw new FileNotFoundException(
+                    "Thiếu brilelia-auto-scan.js", scanRemotePath);
+            }
+            await _browser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
+                File.ReadAllText(scanRemotePath));
+            _browser.CoreWebView2.Settings.IsStatusBarEnabled = false;
+            _browser.CoreWebView2.Settings.AreDevToolsEnabled = false;
+            _browser.CoreWebView2.WebMessageReceived += OnBrowserMessage;
+            // Pop-ups never open inside the panel. Web links go to the default browser, and any other
+            // scheme is dropped.
+            _browser.CoreWebView2.NewWindowRequested += (_, e) =>
+            {
+                e.Handled = true;
+                if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri) &&
+                    (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp))
                 {
-                    Process.Start(new ProcessStartInfo(outside.ToString()) { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(uri.ToString()) { UseShellExecute = true });
                 }
-            }
-        };
+            };
+            // Keeps the panel on brilelia.vn over HTTPS. Any other address is cancelled and, if it is
+            // http or https, opened in the default browser.
+            _browser.CoreWebView2.NavigationStarting += (_, e) =>
+            {
+                if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri) || !IsBrileliaSite(uri))
+                {
+                    e.Cancel = true;
+                    if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var outside) &&
+                        (outside.Scheme == Uri.UriSchemeHttps || outside.Scheme == Uri.UriSchemeHttp))
+                    {
+                        Process.Start(new ProcessStartInfo(outside.ToString()) { UseShellExecute = true });
+                    }
+                }
+            };
+        }
         _navigationWaiter = new TaskCompletionSource<bool>(
             TaskCreationOptions.RunContinuationsAsynchronously);
         _browser.CoreWebView2.Navigate(HomeUrl);
@@ -824,8 +831,7 @@ public sealed class BrileliaPanel : Form
         }
 
         // Set only after the home page loaded. A failure above leaves the panel uninitialized, so
-        // the next call starts over, although event handlers added before the failure remain on
-        // that CoreWebView2.
+        // the next call loads the home page again.
         _initialized = true;
         var loginPath = Path.Combine(AppContext.BaseDirectory, "brilelia-bridge.js");
         // The bridge is optional at this point; without it the automatic sign-in step is skipped.

@@ -133,7 +133,7 @@ public sealed class BrileliaScanSplit : Form
             if(e is HandledMouseEventArgs handled)handled.Handled=true;
             _arrow(e.Delta<0);
         };
-        VisibleChanged+=(_,_)=>{if(!Visible){_watch.Stop();return;}_watch.Start();PlacePreview();PlaceResultBar();};
+        VisibleChanged+=(_,_)=>{if(!Visible){_watch.Stop();return;}_missingSourceChecks=0;_watch.Start();PlacePreview();PlaceResultBar();};
         PlaceResultBar();
     }
     protected override void OnFormClosed(FormClosedEventArgs e){_watch.Stop();_watch.Dispose();if(_thumbnail!=IntPtr.Zero){DwmUnregisterThumbnail(_thumbnail);_thumbnail=IntPtr.Zero;}base.OnFormClosed(e);}
@@ -310,9 +310,9 @@ public sealed class BrileliaScanSplit : Form
         int scanned=snapshot.Rows.Count(x=>!x.Dropped&&!string.IsNullOrWhiteSpace(x.Answer));int roster=snapshot.Rows.Count(x=>!x.Dropped);
         _count.Text=$"Đã quét {scanned}/{roster} học sinh";
         bool wasEnabled=_answerButtons[0].Enabled;
-        foreach(var button in _answerButtons)button.Enabled=scanned>0;
+        foreach(var button in _answerButtons)button.Enabled=HasScanAnswers;
         // The change event fires only when the letter buttons switch between enabled and disabled.
-        if(wasEnabled!=scanned>0)RemoteViewChanged?.Invoke();
+        if(wasEnabled!=HasScanAnswers)RemoteViewChanged?.Invoke();
         var fp=snapshot.Mon+"|"+string.Join("|",snapshot.Rows.Select(x=>$"{x.Id}~{x.Name}~{x.Answer}~{x.Dropped}"));
         if(_fingerprint==fp)return;
         _fingerprint=fp;
@@ -345,7 +345,7 @@ public sealed class BrileliaScanSplit : Form
         _table.SuspendLayout();
         try
         {
-            var old=_table.Controls.Cast<Control>().ToArray();_table.Controls.Clear();foreach(var x in old)x.Dispose();_rowLabels.Clear();
+            var old=_table.Controls.Cast<Control>().ToArray();_table.Controls.Clear();foreach(var x in old){var font=x.Font;x.Dispose();font.Dispose();}_rowLabels.Clear();
             _table.ColumnStyles.Clear();_table.RowStyles.Clear();
             // Up to 60 rows use 3 columns, more use 4; rows fill top to bottom per column, so 61
             // rows make 4 columns of 16.

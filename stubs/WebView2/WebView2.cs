@@ -46,6 +46,12 @@ public class WebView2 : Control
         {
             _creation = CreateCoreAsync(environment);
         }
+        // The real control refuses another environment once initialized. Each one the program
+        // creates is a new object there; here one folder's environments are one, so any is refused.
+        else if (environment is not null)
+        {
+            return Task.FromException(new ArgumentException("WebView2 was already initialized with a different CoreWebView2Environment."));
+        }
         return _creation;
     }
 

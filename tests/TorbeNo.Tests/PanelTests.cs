@@ -8,7 +8,7 @@ public class PanelTests
     private static Control Footer(BrileliaPanel panel) => Ui.All<Button>(panel).Single(x => x.Text == "← Trở lại slide").Parent;
 
     [Fact]
-    public void AFailedStartShowsInTheToolbarsStatus()
+    public void AFailedStartShowsInTheToolbarsStatusAndSigningInLaterStartsOver()
     {
         // Nothing listens on the discard port.
         Environment.SetEnvironmentVariable("WEBVIEW2_STANDIN_HOSTS", "brilelia.vn=http://127.0.0.1:9");
@@ -18,6 +18,11 @@ public class PanelTests
             toolbar.Show();
             await Ui.Until(() => toolbar.StatusText.StartsWith("Lỗi"), "the failure");
             Assert.Equal("Lỗi: Không truy cập được brilelia.vn. Kiểm tra mạng Internet.", toolbar.StatusText);
+
+            using var site = new Site();
+            Ui.All<Button>(toolbar).Single(x => x.Text == "Đăng nhập").PerformClick();
+            await Ui.Until(() => Ui.All<Label>(toolbar).Any(x => x.Text == "Tài khoản: giaovien") || toolbar.StatusText.Contains("WebView2"), "the sign-in after the site came up");
+            Assert.DoesNotContain("WebView2", toolbar.StatusText);
         });
     }
 

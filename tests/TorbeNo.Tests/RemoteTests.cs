@@ -23,9 +23,11 @@ public class RemoteTests
             panel.PowerPointRemoteArrowRequested += arrows.Add;
             panel.PowerPointRemoteCommandRequested += commands.Add;
             panel.AccountRemoteStatusChanged += statuses.Add;
+            // Set before the browser exists, the phone's screen is sent once the remote starts it.
+            await panel.SetPhoneUiAsync("slides", "Trình chiếu", Array.Empty<object>());
             await panel.SetPowerPointRemoteActiveAsync(true);
             await Ui.Until(() => statuses.Contains("waiting"), "the remote to wait for the phone");
-            await site.GetAsync("api/remote/ui");
+            await Ui.Until(() => site.GetAsync("api/remote/ui"), x => Shows(x, "Trình chiếu"), "the phone's screen");
             await Ui.Until(() => statuses.Contains("connected"), "the phone to connect");
 
             await site.CommandAsync("ppt_next");
