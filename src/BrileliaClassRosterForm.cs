@@ -239,17 +239,17 @@ public sealed class BrileliaClassRosterForm : Form
         if (IsDisposed || Disposing || _rowLabels.Count == 0) return;
         int columns = Math.Max(1, _table.ColumnCount);
         int rows = Math.Max(1, _table.RowCount);
-        int cellWidth = _table.ClientSize.Width;
-        int cellHeight = _table.ClientSize.Height;
+        int tableWidth = _table.ClientSize.Width;
+        int tableHeight = _table.ClientSize.Height;
         // Skips sizing while the table is too small, such as before layout or while minimised, so
         // the fonts are not collapsed to the minimum.
-        if (cellWidth < 300 || cellHeight < 160) return;
+        if (tableWidth < 300 || tableHeight < 160) return;
 
         // Reserve enough horizontal breathing room for the widest MASV/name in
         // the current shape. The vertical guard keeps one-line rows readable
         // without scrollbars.
-        int availableWidth = Math.Max(40, cellWidth / columns - 17);
-        int availableHeight = Math.Max(12, cellHeight / rows - 10);
+        int availableWidth = Math.Max(40, tableWidth / columns - 17);
+        int availableHeight = Math.Max(12, tableHeight / rows - 10);
         // Text and style are captured once so that Fits does not read the labels on every step.
         var texts = _rowLabels.Select(x => (x.Text, x.Font.Style)).ToArray();
 
@@ -272,21 +272,21 @@ public sealed class BrileliaClassRosterForm : Form
         // Binary search in half-point increments. Every candidate is measured
         // against the longest full name and the real client area before it is
         // accepted.
-        int lowTenths = 16, highTenths = 112, bestTenths = 16;
-        while (lowTenths <= highTenths)
+        int lowHalfPoints = 16, highHalfPoints = 112, bestHalfPoints = 16;
+        while (lowHalfPoints <= highHalfPoints)
         {
-            int candidateTenths = lowTenths + (highTenths - lowTenths) / 2;
-            if (Fits(candidateTenths / 2F))
+            int candidateHalfPoints = lowHalfPoints + (highHalfPoints - lowHalfPoints) / 2;
+            if (Fits(candidateHalfPoints / 2F))
             {
-                bestTenths = candidateTenths;
-                lowTenths = candidateTenths + 1;
+                bestHalfPoints = candidateHalfPoints;
+                lowHalfPoints = candidateHalfPoints + 1;
             }
             else
             {
-                highTenths = candidateTenths - 1;
+                highHalfPoints = candidateHalfPoints - 1;
             }
         }
-        float target = bestTenths / 2F;
+        float target = bestHalfPoints / 2F;
         _table.SuspendLayout();
         try
         {
