@@ -143,7 +143,7 @@ public sealed class BrileliaScanSplit : Form
         // result bar.
         if(_resultBar is null)return;
         int leftWidth=(int)Math.Round(ClientSize.Width*0.60);
-        int fallback=10;
+        int barTop=10;
         if(_previewOK&&_thumbnail!=IntPtr.Zero)
         {
             // 16:9 is assumed until DWM reports a real positive source size.
@@ -151,14 +151,14 @@ public sealed class BrileliaScanSplit : Form
             if(DwmQueryThumbnailSourceSize(_thumbnail,out var size)==0&&size.X>0&&size.Y>0)
             {sourceWidth=size.X;sourceHeight=size.Y;}
             double scale=Math.Min(leftWidth/(double)sourceWidth,ClientSize.Height/(double)sourceHeight);
-            int top=Math.Max(1,(int)Math.Round(sourceHeight*scale));
-            int slideTop=(ClientSize.Height-top)/2;
+            int slideHeight=Math.Max(1,(int)Math.Round(sourceHeight*scale));
+            int slideTop=(ClientSize.Height-slideHeight)/2;
             // The bar sits just above the letterboxed slide image, but never closer than 10 px to
             // the top edge.
-            fallback=Math.Max(10,slideTop-_resultBar.Height);
+            barTop=Math.Max(10,slideTop-_resultBar.Height);
         }
         // Width is at least 300 px even when the left area is narrower.
-        _resultBar.SetBounds(10,fallback,Math.Max(300,leftWidth-20),_resultBar.Height);
+        _resultBar.SetBounds(10,barTop,Math.Max(300,leftWidth-20),_resultBar.Height);
         _resultBar.BringToFront();
     }
     private static List<BrileliaScanRow> CloneRows(IEnumerable<BrileliaScanRow> rows)=>rows.Select(x=>new BrileliaScanRow(x.Id,x.Name,x.Answer,x.Dropped)).ToList();
@@ -313,9 +313,9 @@ public sealed class BrileliaScanSplit : Form
         foreach(var button in _answerButtons)button.Enabled=HasScanAnswers;
         // The change event fires only when the letter buttons switch between enabled and disabled.
         if(wasEnabled!=HasScanAnswers)RemoteViewChanged?.Invoke();
-        var fp=snapshot.Mon+"|"+string.Join("|",snapshot.Rows.Select(x=>$"{x.Id}~{x.Name}~{x.Answer}~{x.Dropped}"));
-        if(_fingerprint==fp)return;
-        _fingerprint=fp;
+        var fingerprint=snapshot.Mon+"|"+string.Join("|",snapshot.Rows.Select(x=>$"{x.Id}~{x.Name}~{x.Answer}~{x.Dropped}"));
+        if(_fingerprint==fingerprint)return;
+        _fingerprint=fingerprint;
         RenderRoster(snapshot);
     }
     private void RenderRoster(BrileliaScanSnapshot snapshot)
