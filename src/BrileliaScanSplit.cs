@@ -165,7 +165,7 @@ public sealed class BrileliaScanSplit : Form
     private void ChooseCorrect(string letter)
     {
         if(_saving||_currentRoster is null||!"ABCD".Contains(letter,StringComparison.Ordinal)||letter.Length!=1)return;
-        if(_currentRoster.Rows.Count(x=>!x.Dropped&&"ABCD".Contains(x.Answer,StringComparison.Ordinal)&&x.Answer.Length==1)==0)return;
+        if(!HasScanAnswers)return;
         // The first choice of a round takes a deep copy of the roster, starts a new round id and
         // freezes scanning; later choices only switch the letter and reuse that same copy and id.
         if(_answerRoster is null)
@@ -196,10 +196,9 @@ public sealed class BrileliaScanSplit : Form
     private void SetButtonsEnabled(bool enabled)
     {
         _saveButton.Enabled=enabled;_cancelButton.Enabled=enabled;
-        bool hasScanAnswers=_currentRoster?.Rows.Any(x=>!x.Dropped&&x.Answer.Length==1&&"ABCD".Contains(x.Answer,StringComparison.Ordinal))==true;
         // Letter buttons stay usable after answers are frozen, even if the live roster has no
         // answers.
-        foreach(var button in _answerButtons)button.Enabled=enabled&&(hasScanAnswers||_answerRoster!=null);
+        foreach(var button in _answerButtons)button.Enabled=enabled&&(HasScanAnswers||_answerRoster!=null);
     }
     private void ReturnToSlide()
     {
