@@ -785,14 +785,14 @@ public sealed class BrileliaPanel : Form
             // the home page loaded below.
             await _browser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                 File.ReadAllText(remotePath));
-            var scanRemotePath = Path.Combine(AppContext.BaseDirectory, "brilelia-auto-scan.js");
-            if (!File.Exists(scanRemotePath))
+            var scanPath = Path.Combine(AppContext.BaseDirectory, "brilelia-auto-scan.js");
+            if (!File.Exists(scanPath))
             {
                 throw new FileNotFoundException(
-                    "Thiếu brilelia-auto-scan.js", scanRemotePath);
+                    "Thiếu brilelia-auto-scan.js", scanPath);
             }
             await _browser.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
-                File.ReadAllText(scanRemotePath));
+                File.ReadAllText(scanPath));
             _browser.CoreWebView2.Settings.IsStatusBarEnabled = false;
             _browser.CoreWebView2.Settings.AreDevToolsEnabled = false;
             _browser.CoreWebView2.WebMessageReceived += OnBrowserMessage;
@@ -833,11 +833,11 @@ public sealed class BrileliaPanel : Form
         // Set only after the home page loaded. A failure above leaves the panel uninitialized, so
         // the next call loads the home page again.
         _initialized = true;
-        var loginPath = Path.Combine(AppContext.BaseDirectory, "brilelia-bridge.js");
+        var bridgePath = Path.Combine(AppContext.BaseDirectory, "brilelia-bridge.js");
         // The bridge is optional at this point; without it the automatic sign-in step is skipped.
-        if (File.Exists(loginPath))
+        if (File.Exists(bridgePath))
         {
-            var script = File.ReadAllText(loginPath)
+            var script = File.ReadAllText(bridgePath)
                 .Replace("__BRILELIA_ACTION__", "\"login\"");
             await _browser.CoreWebView2.ExecuteScriptAsync(script);
         }
@@ -958,13 +958,13 @@ public sealed class BrileliaPanel : Form
                     ? commandElement.GetString() ?? "" : "";
                 // Oversized commands are dropped. Commands without an id are never deduplicated.
                 if (command.Length > 64) return;
-                string id = document.RootElement.TryGetProperty("id", out var ids)
-                    ? ids.GetString() ?? "" : "";
+                string id = document.RootElement.TryGetProperty("id", out var idElement)
+                    ? idElement.GetString() ?? "" : "";
                 var now = DateTime.UtcNow;
-                foreach (var oldKey in new List<string>(_recentRemoteIds.Keys))
+                foreach (var seenId in new List<string>(_recentRemoteIds.Keys))
                 {
-                    var ageOld = now - _recentRemoteIds[oldKey];
-                    if (ageOld.TotalMinutes > 2) _recentRemoteIds.Remove(oldKey);
+                    var age = now - _recentRemoteIds[seenId];
+                    if (age.TotalMinutes > 2) _recentRemoteIds.Remove(seenId);
                 }
                 if (id.Length > 0 && _recentRemoteIds.ContainsKey(id)) return;
                 if (id.Length > 0) _recentRemoteIds[id] = now;
@@ -1081,8 +1081,8 @@ public sealed class BrileliaPanel : Form
             {
                 return;
             }
-            var signedIn = document.RootElement.TryGetProperty("signedIn", out var signElement) &&
-                           signElement.ValueKind == JsonValueKind.True;
+            var signedIn = document.RootElement.TryGetProperty("signedIn", out var signedInElement) &&
+                           signedInElement.ValueKind == JsonValueKind.True;
             var username = document.RootElement.TryGetProperty("username", out var usernameElement) &&
                            usernameElement.ValueKind == JsonValueKind.String
                 ? usernameElement.GetString() ?? ""
