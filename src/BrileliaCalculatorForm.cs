@@ -29,12 +29,12 @@ public sealed class BrileliaCalculatorForm : Form
         // annotation row at every supported Windows DPI. Keep the floating
         // window compact but not undersized, and move it to the top-right (not
         // centre) so PowerPoint remains visible while the panel is used.
-        var work = screen.Bounds;
+        var bounds = screen.Bounds;
         // Width is clamped to 340..450 and height to 465..815; on a 1920x1080 screen this gives
         // 450x815 at x = 1920 - 450 - 12 = 1458.
-        int width = Math.Min(450, Math.Max(340, work.Width - 40));
-        int height = Math.Min(815, Math.Max(465, work.Height - 75));
-        Bounds = new Rectangle(work.Right - width - 12, work.Top + 55, width, height);
+        int width = Math.Min(450, Math.Max(MinimumSize.Width, bounds.Width - 40));
+        int height = Math.Min(815, Math.Max(MinimumSize.Height, bounds.Height - 75));
+        Bounds = new Rectangle(bounds.Right - width - 12, bounds.Top + 55, width, height);
         BackColor = Color.FromArgb(36, 40, 44);
 
         _browser = new WebView2 { Dock = DockStyle.Fill, Margin = Padding.Empty, DefaultBackgroundColor = Color.FromArgb(36, 40, 44) };
